@@ -86,7 +86,8 @@ public sealed class SqlServerBackupProvider : ISqlBackupProvider
                 name,
                 reader.GetString(1),
                 reader.GetString(2),
-                reader.GetInt64(3)));
+                reader.GetInt64(3),
+                null));
         }
 
         return databases;
@@ -236,16 +237,16 @@ public sealed class SqlServerBackupProvider : ISqlBackupProvider
         await currentLoginReader.DisposeAsync();
         // A SQL-authenticated sysadmin already has every permission needed, so no login, user or
         // grant is created.
-        if (connection.AuthenticationMode == SqlAuthenticationMode.SqlServer && isSysAdmin)
+        if (connection.AuthenticationMode == SqlAuthenticationMode.SqlPassword && isSysAdmin)
             return;
 
         // Under Windows authentication the permissions go to the backup agent's service account.
         // Under SQL authentication they go to the login that is connected now.
-        string targetPrincipal = connection.AuthenticationMode == SqlAuthenticationMode.WindowsIntegrated
+        string targetPrincipal = connection.AuthenticationMode == SqlAuthenticationMode.Windows
             ? BackupAgentWindowsPrincipal
             : currentLogin;
 
-        if (connection.AuthenticationMode == SqlAuthenticationMode.WindowsIntegrated)
+        if (connection.AuthenticationMode == SqlAuthenticationMode.Windows)
         {
             string principal = SqlText.QuoteIdentifier(targetPrincipal);
             string principalLiteral = SqlText.QuoteLiteral(targetPrincipal);
@@ -544,7 +545,7 @@ public sealed class SqlServerBackupProvider : ISqlBackupProvider
             Pooling = false
         };
 
-        if (options.AuthenticationMode == SqlAuthenticationMode.WindowsIntegrated)
+        if (options.AuthenticationMode == SqlAuthenticationMode.Windows)
         {
             builder.IntegratedSecurity = true;
         }

@@ -73,7 +73,7 @@ public sealed class SqlServerWindowsServiceController : ISqlServiceController
 
         // Refreshed again so the timeout message reports the status at the moment of failure.
         service.Refresh();
-        throw new TimeoutException(
+        throw new System.TimeoutException(
             $"SQL service `{service.ServiceName}` не достигна състояние `{expectedStatus}` в рамките на {timeout.TotalSeconds:0} секунди. Текущо състояние: `{service.Status}`.");
     }
 }

@@ -140,7 +140,7 @@ public sealed record SqlAgentSettings
     public int ProvisioningVersion { get; init; }
 
     /// <summary>Gets the SQL Server authentication mode.</summary>
-    public SqlAuthenticationMode AuthenticationMode { get; init; } = SqlAuthenticationMode.WindowsIntegrated;
+    public SqlAuthenticationMode AuthenticationMode { get; init; } = SqlAuthenticationMode.Windows;
 
     /// <summary>Gets the SQL login when SQL authentication is selected.</summary>
     public string? UserName { get; init; }

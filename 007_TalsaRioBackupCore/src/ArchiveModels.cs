@@ -13,6 +13,26 @@ public sealed record CalendarRetentionSettings(
     /// daily, 4 weekly and 12 monthly give a cap of 30.
     /// </summary>
     public int MaximumArchiveCount => RecentArchiveCount + DailyRestorePointCount + WeeklyRestorePointCount + MonthlyRestorePointCount;
+
+    /// <summary>
+    /// Takes one database's archives and returns those that no count keeps: the newest
+    /// RecentArchiveCount, and the newest archive of each of the last DailyRestorePointCount days,
+    /// WeeklyRestorePointCount ISO weeks and MonthlyRestorePointCount months (UTC) that hold one.
+    /// </summary>
+    public IReadOnlyList<T> SelectExpired<T>(IEnumerable<T> archives, Func<T, DateTimeOffset> createdUtc)
+    {
+        T[] newestFirst = archives.OrderByDescending(createdUtc).ToArray();
+        HashSet<T> kept = [.. newestFirst.Take(Math.Max(0, RecentArchiveCount))];
+        void KeepNewestPerPeriod(int count, Func<DateTime, string> period) =>
+            kept.UnionWith(newestFirst
+                .GroupBy(archive => period(createdUtc(archive).UtcDateTime))
+                .Take(Math.Max(0, count))
+                .Select(group => group.First()));
+        KeepNewestPerPeriod(DailyRestorePointCount, date => date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+        KeepNewestPerPeriod(WeeklyRestorePointCount, date => $"{System.Globalization.ISOWeek.GetYear(date)}-W{System.Globalization.ISOWeek.GetWeekOfYear(date)}");
+        KeepNewestPerPeriod(MonthlyRestorePointCount, date => date.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture));
+        return newestFirst.Where(archive => !kept.Contains(archive)).ToArray();
+    }
 }
 
 /// <summary>

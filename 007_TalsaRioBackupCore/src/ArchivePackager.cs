@@ -182,8 +182,8 @@ public sealed class ArchivePackager
             request.DatabaseName,
             request.BackupFilePath,
             destinationArchivePath,
-            SizeBytes: archiveInfo.Length,
-            Sha256: archiveSha256,
+            ArchiveSizeBytes: archiveInfo.Length,
+            ArchiveSha256: archiveSha256,
             manifest);
     }
 
@@ -275,7 +275,7 @@ public sealed class ArchivePackager
         }
 
         return new ExtractedArchive(
-            ArchivePath: archivePath,
+            ArchiveFilePath: archivePath,
             BackupFilePath: destinationPath,
             ArchiveSha256: archiveSha256,
             manifest);

@@ -262,8 +262,8 @@ public sealed record BackupPolicySettings
             {
                 Mode = BackupScheduleMode.Daily,
                 DailyKind = ScheduleTimes.Count == 1
-                    ? DailyScheduleKind.FixedTime
-                    : DailyScheduleKind.TwoFixedTimes,
+                    ? DailyScheduleKind.Once
+                    : DailyScheduleKind.MultipleTimes,
                 Times = ScheduleTimes,
                 TimeZoneId = TimeZoneId,
                 RunMissedAtStartup = true,

@@ -1,37 +1,12 @@
 namespace TalsaRio.Backup.Core;
 
-/// <summary>Represents the selected local backup time predicate.</summary>
-public enum BackupScheduleMode
-{
-Daily,
-Weekly,
-Monthly,
-OnStartup,
-Manual
-}
-
-/// <summary>Represents the daily predicate selected by the user.</summary>
-public enum DailyScheduleKind
-{
-FixedTime,
-MultipleTimes,
-Interval
-}
-
-/// <summary>Represents the monthly predicate selected by the user.</summary>
-public enum MonthlyScheduleKind
-{
-FixedDay,
-WeekdayOfMonth
-}
-
 /// <summary>Persistent local scheduling preferences.</summary>
 public sealed record BackupScheduleSettings
 {
 public BackupScheduleMode Mode { get; init; } = BackupScheduleMode.Daily;
-public DailyScheduleKind DailyKind { get; init; } = DailyScheduleKind.FixedTime;
+public DailyScheduleKind DailyKind { get; init; } = DailyScheduleKind.Once;
 /// <summary>
-/// Times is read only by Daily FixedTime and MultipleTimes; Weekly and Monthly use Time instead.
+/// Times is read only by Daily Once and MultipleTimes; Weekly and Monthly use Time instead.
 /// </summary>
 public IReadOnlyList<string> Times { get; init; } = ["01:00"];
 public int IntervalMinutes { get; init; } = 180;
@@ -39,7 +14,7 @@ public IReadOnlyList<System.DayOfWeek> WeekDays { get; init; } =
 [System.DayOfWeek.Monday];
 public string Time { get; init; } = "01:00";
 public MonthlyScheduleKind MonthlyKind { get; init; } =
-MonthlyScheduleKind.FixedDay;
+MonthlyScheduleKind.DayOfMonth;
 /// <summary>
 /// Zero means the last day of the month; other values from 1 to 31 are capped to the month's
 /// length.
@@ -219,7 +194,7 @@ return Mode switch
 {
 BackupScheduleMode.Daily => DailyKind switch
 {
-DailyScheduleKind.FixedTime => $"Всеки ден в {Times[0]} ч.",
+DailyScheduleKind.Once => $"Всеки ден в {Times[0]} ч.",
 DailyScheduleKind.MultipleTimes =>
 $"Всеки ден в {string.Join(", ", Times.Order(StringComparer.Ordinal))} ч.",
 _ => $"На всеки {DescribeInterval(IntervalMinutes)} след последния успешен архив."
@@ -228,8 +203,8 @@ BackupScheduleMode.Weekly =>
 $"Всяка седмица: {string.Join(", ", WeekDays.OrderBy(ToMondayFirst).Select(DescribeDay))}, в {Time} ч.",
 BackupScheduleMode.Monthly => MonthlyKind switch
 {
-MonthlyScheduleKind.FixedDay when MonthDay == 0 => $"В последния ден на всеки месец в {Time} ч.",
-MonthlyScheduleKind.FixedDay => $"Всеки месец на {MonthDay}-во число в {Time} ч.",
+MonthlyScheduleKind.DayOfMonth when MonthDay == 0 => $"В последния ден на всеки месец в {Time} ч.",
+MonthlyScheduleKind.DayOfMonth => $"Всеки месец на {MonthDay}-во число в {Time} ч.",
 _ => $"Всеки {DescribeWeekOfMonth(WeekOfMonth)} {DescribeDay(MonthWeekDay)} от месеца в {Time} ч."
 },
 BackupScheduleMode.OnStartup => StartupDelayMinutes == 0
@@ -263,13 +238,13 @@ throw new InvalidDataException(
 return;
 }
 
-// FixedTime needs exactly one time, because Describe reads Times[0]; MultipleTimes needs 2 to 12
+// Once needs exactly one time, because Describe reads Times[0]; MultipleTimes needs 2 to 12
 // distinct times.
-var required = DailyKind == DailyScheduleKind.FixedTime ? 1 : 2;
+var required = DailyKind == DailyScheduleKind.Once ? 1 : 2;
 if (Times.Count < required || Times.Count > 12)
 {
 throw new InvalidDataException(
-DailyKind == DailyScheduleKind.FixedTime
+DailyKind == DailyScheduleKind.Once
 ? "Изберете един час за дневния архив."
 : "Изберете между 2 и 12 различни часа.");
 }
@@ -288,7 +263,7 @@ ValidateTime(scheduledTime, "дневния график");
 
 private void ValidateMonthly()
 {
-if (MonthlyKind == MonthlyScheduleKind.FixedDay)
+if (MonthlyKind == MonthlyScheduleKind.DayOfMonth)
 {
 if (MonthDay is < 0 or > 31)
 {
@@ -376,7 +351,7 @@ TimeSpan.Zero);
 
 private bool IsMonthlyDate(DateTime date)
 {
-if (MonthlyKind == MonthlyScheduleKind.FixedDay)
+if (MonthlyKind == MonthlyScheduleKind.DayOfMonth)
 {
 // For example, MonthDay 31 in February 2025 fires on the 28th, and 0 always fires on the last day.
 var day = MonthDay == 0

@@ -48,3 +48,14 @@ public sealed record TelbebexPolicyResponse([property: JsonPropertyName("ok")] b
 public sealed record TelbebexRemoteCommand([property: JsonPropertyName("id")] string Id,
     [property: JsonPropertyName("action")] string Action,
     [property: JsonPropertyName("requested_at")] string RequestedAt);
+
+public sealed record TelbebexActivationInfo([property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("email")] string Email,
+    [property: JsonPropertyName("status")] bool Status);
+
+public sealed record TelbebexActivationRequest([property: JsonPropertyName("email")] string Email,
+    [property: JsonPropertyName("password")] string Password,
+    [property: JsonPropertyName("device_type")] string DeviceType,
+    [property: JsonPropertyName("device_id")] string DeviceId,
+    [property: JsonPropertyName("device_name")] string DeviceName,
+    [property: JsonPropertyName("application_version")] string ApplicationVersion);
