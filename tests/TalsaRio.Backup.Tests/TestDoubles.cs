@@ -80,3 +80,19 @@ public sealed class FakeSqlBackupProvider : ISqlBackupProvider
         return Task.CompletedTask;
     }
 }
+
+/// <summary>The moto S3 server that .ci/run starts, with a fresh bucket for each test.</summary>
+public static class TestS3
+{
+    public static async Task<TalsaRio.Backup.Cloud.S3CloudStorageOptions> CreateBucketAsync(string prefix = "customer-1")
+    {
+        var url = Environment.GetEnvironmentVariable("TALSARIO_TEST_S3_URL")
+            ?? throw new InvalidOperationException("TALSARIO_TEST_S3_URL is not set: run the tests through .ci/run.");
+        var options = new TalsaRio.Backup.Cloud.S3CloudStorageOptions(url, "us-east-1", "bucket-" + Guid.NewGuid().ToString("N"), "test", "test", prefix);
+        using var client = new Amazon.S3.AmazonS3Client(
+            new Amazon.Runtime.BasicAWSCredentials("test", "test"),
+            new Amazon.S3.AmazonS3Config { ServiceURL = url, AuthenticationRegion = "us-east-1", ForcePathStyle = true });
+        await client.PutBucketAsync(options.BucketName);
+        return options;
+    }
+}
