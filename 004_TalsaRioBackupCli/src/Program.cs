@@ -229,7 +229,7 @@ internal static class Program
                     backupPath,
                     startedUtc,
                     finishedUtc,
-                    VerificationPassed: true,
+                    VerificationSucceeded: true,
                     "RESTORE VERIFYONLY"),
                 archivePath,
                 cancellationToken);
@@ -313,7 +313,7 @@ internal static class Program
                 ok = true,
                 verifiedBy = "RESTORE VERIFYONLY",
                 manifest = extracted?.Manifest,
-                manifestEmbeddedBackupSha256 = extracted?.ArchiveSha256,
+                manifestEmbeddedBackupSha256 = extracted?.Manifest.BackupSha256,
                 files
             });
             return 0;
@@ -501,7 +501,7 @@ internal static class Program
 
         return new SqlConnectionOptions(
             server,
-            useSqlAuthentication ? SqlAuthenticationMode.SqlServer : SqlAuthenticationMode.Windows,
+            useSqlAuthentication ? SqlAuthenticationMode.SqlPassword : SqlAuthenticationMode.Windows,
             args.Get("user"),
             password,
             Encrypt: !args.Has("no-encrypt"),
