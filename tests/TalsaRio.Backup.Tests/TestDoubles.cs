@@ -96,3 +96,10 @@ public static class TestS3
         return options;
     }
 }
+
+/// <summary>Test double for DPAPI: a reversible marker instead of Windows protection.</summary>
+public sealed class FakeSecretProtector : ISecretProtector
+{
+    public string Protect(string plaintext) => "protected:" + plaintext;
+    public string Unprotect(string protectedValue) => protectedValue["protected:".Length..];
+}
