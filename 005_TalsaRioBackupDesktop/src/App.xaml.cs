@@ -36,6 +36,7 @@ public partial class App : Application
         _showWindowEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowWindowEventName);
         _showWindowListenerCancellation = new CancellationTokenSource();
         StartShowWindowListener(_showWindowListenerCancellation.Token);
+        var runBackupAfterSetup = false;
         // The loop repeats only after a connectivity failure that the user chose to retry. A
         // declined dialog or any other exception exits the application.
         while (true)
@@ -52,10 +53,12 @@ public partial class App : Application
                 // runs first, and the login dialog appears only if it returns false. An exception
                 // thrown there, such as a suspended account, skips the dialog and is handled by
                 // the catch blocks below.
-                var accessConfirmed = settings is null
-                    ? new SetupWindow().ShowDialog() == true
-                    : await TryAutomaticAuthenticationAsync(settings, settingsPath)
-                    || new FenvoRoLoginWindow(settings, settingsPath).ShowDialog() == true;
+                var firstSetup = settings is null ? new SetupWindow() : null;
+                var accessConfirmed = firstSetup is not null
+                    ? firstSetup.ShowDialog() == true
+                    : await TryAutomaticAuthenticationAsync(settings!, settingsPath)
+                    || new FenvoRoLoginWindow(settings!, settingsPath).ShowDialog() == true;
+                runBackupAfterSetup = firstSetup?.RunBackupAfterSave == true;
                 if (!accessConfirmed)
                 {
                     ExitApplication();
@@ -98,6 +101,18 @@ public partial class App : Application
         if (!e.Args.Contains("--tray", StringComparer.OrdinalIgnoreCase))
         {
             ShowControlPanel();
+        }
+
+        if (runBackupAfterSetup)
+        {
+            try
+            {
+                await _mainWindow.RunBackupNowAsync();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Talsario Database Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
     }
 

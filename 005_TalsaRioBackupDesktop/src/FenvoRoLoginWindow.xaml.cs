@@ -156,7 +156,7 @@ public partial class FenvoRoLoginWindow : Window
                 "account",
                 "fenvoro_login_succeeded",
                 $"Вход в FenvoRo с {response.Activation.Email}.",
-                cloudSuccess: true);
+                success: true);
             // Setting DialogResult to true closes the dialog and makes ShowDialog return true to
             // App.
             DialogResult = true;

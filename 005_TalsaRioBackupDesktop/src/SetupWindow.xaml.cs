@@ -108,7 +108,7 @@ public partial class SetupWindow : Window
         StatusText.Text = "Тествайте SQL връзката преди записване.";
 
         SqlServerBox.Text = settings.Sql.Server;
-        if (settings.Sql.AuthenticationMode == SqlAuthenticationMode.SqlLogin)
+        if (settings.Sql.AuthenticationMode == SqlAuthenticationMode.SqlPassword)
         {
             SqlAuthRadio.IsChecked = true;
             SqlUserBox.Text = settings.Sql.UserName ?? string.Empty;
@@ -519,8 +519,9 @@ public partial class SetupWindow : Window
             else
                 ValidateActivationStep();
 
+            var serverBaseUrl = Environment.GetEnvironmentVariable("TALSARIO_FENVORO_API_URL") ?? ProductionServerBaseUrl;
             using var serverClient = _existingSettings?.Remote is null
-                ? new TelbebexServerClient(ProductionServerBaseUrl)
+                ? new TelbebexServerClient(serverBaseUrl)
                 : new TelbebexServerClient(_existingSettings.Remote.ServerBaseUrl, deviceToken);
             TelbebexTestEmailResponse response;
             if (_existingSettings?.Remote is null)
@@ -531,7 +532,7 @@ public partial class SetupWindow : Window
                 var activation = await serverClient.LoginAsync(new TelbebexActivationRequest(
                     AccountEmailBox.Text.Trim(), AccountPasswordBox.Password, "agent", deviceId, Environment.MachineName,
                     typeof(SetupWindow).Assembly.GetName().Version?.ToString(3) ?? "0.0.0"));
-                using var temporaryClient = new TelbebexServerClient(ProductionServerBaseUrl, activation.DeviceToken);
+                using var temporaryClient = new TelbebexServerClient(serverBaseUrl, activation.DeviceToken);
                 response = await temporaryClient.SendTestEmailAsync(recipients);
                 await temporaryClient.LogoutAsync();
             }
@@ -826,15 +827,15 @@ public partial class SetupWindow : Window
     {
         var status = estimate.Status switch
         {
-            StorageCapacityStatus.Sufficient => "Достатъчно място",
-            StorageCapacityStatus.Borderline => "Мястото е на границата",
-            StorageCapacityStatus.Insufficient => "Мястото вероятно няма да стигне",
+            StorageCapacityStatus.Healthy => "Достатъчно място",
+            StorageCapacityStatus.Warning => "Мястото е на границата",
+            StorageCapacityStatus.Critical => "Мястото вероятно няма да стигне",
             _ => "Няма достатъчно данни"
         };
         return $"{label}: {status}. {estimate.DatabaseCount} бази × до " +
                $"{estimate.ConfiguredRestorePoints} точки изискват ориентировъчно " +
                $"{FormatBytes(estimate.EstimatedRequiredBytes)} от {FormatBytes(estimate.LimitBytes)}. " +
-               (label == "Cloud" && estimate.Status == StorageCapacityStatus.Insufficient
+               (label == "Cloud" && estimate.Status == StorageCapacityStatus.Critical
                    ? "Изисква се действие от страна на потребителя. Мястото в облачното пространство не е " +
                      "достатъчно за съхранение с тези настройки. Моля променете настройките или преминете на " +
                      "по-висок абонаментен план! "
@@ -849,15 +850,15 @@ public partial class SetupWindow : Window
     {
         (Brush background, Brush border, Brush foreground) = status switch
         {
-            StorageCapacityStatus.Sufficient => (
+            StorageCapacityStatus.Healthy => (
                 new SolidColorBrush(Color.FromRgb(234, 247, 241)),
                 new SolidColorBrush(Color.FromRgb(146, 211, 183)),
                 new SolidColorBrush(Color.FromRgb(20, 114, 78))),
-            StorageCapacityStatus.Borderline => (
+            StorageCapacityStatus.Warning => (
                 new SolidColorBrush(Color.FromRgb(255, 247, 230)),
                 new SolidColorBrush(Color.FromRgb(229, 192, 108)),
                 new SolidColorBrush(Color.FromRgb(138, 90, 0))),
-            StorageCapacityStatus.Insufficient => (
+            StorageCapacityStatus.Critical => (
                 new SolidColorBrush(Color.FromRgb(253, 237, 236)),
                 new SolidColorBrush(Color.FromRgb(228, 165, 160)),
                 new SolidColorBrush(Color.FromRgb(166, 45, 34))),
@@ -1122,7 +1123,7 @@ public partial class SetupWindow : Window
             // With Windows authentication, the permissions are attributed to the agent's service
             // identity. With a SQL login, they are attributed to that user name, which is non-null
             // in that mode.
-            auditDetails["sql_permissions"] = connection.AuthenticationMode == SqlAuthenticationMode.Integrated
+            auditDetails["sql_permissions"] = connection.AuthenticationMode == SqlAuthenticationMode.Windows
                 ? "NT SERVICE\\TalsaRioBackupAgent"
                 : connection.UserName!;
             await DesktopAuditLogger.RecordAsync(
@@ -1148,8 +1149,8 @@ public partial class SetupWindow : Window
     {
         var server = SqlServerBox.Text.Trim();
         return SqlAuthRadio.IsChecked == true
-            ? new SqlConnectionOptions(server, SqlAuthenticationMode.SqlLogin, SqlUserBox.Text.Trim(), SqlPasswordBox.Password, true, true, 15)
-            : new SqlConnectionOptions(server, SqlAuthenticationMode.Integrated, null, null, true, true, 15);
+            ? new SqlConnectionOptions(server, SqlAuthenticationMode.SqlPassword, SqlUserBox.Text.Trim(), SqlPasswordBox.Password, true, true, 15)
+            : new SqlConnectionOptions(server, SqlAuthenticationMode.Windows, null, null, true, true, 15);
     }
 
     private sealed record Choice<T>(T Value, string Label)
@@ -1183,7 +1184,7 @@ public partial class SetupWindow : Window
         DailyFrequencyBox.ItemsSource = new[]
         {
             new Choice<DailyScheduleKind>(DailyScheduleKind.Once, "Веднъж дневно"),
-            new Choice<DailyScheduleKind>(DailyScheduleKind.Multiple, "Няколко пъти дневно"),
+            new Choice<DailyScheduleKind>(DailyScheduleKind.MultipleTimes, "Няколко пъти дневно"),
             new Choice<DailyScheduleKind>(DailyScheduleKind.Interval, "През определен интервал")
         };
         DailyFrequencyBox.SelectedIndex = 0;
@@ -1199,8 +1200,8 @@ public partial class SetupWindow : Window
 
         MonthlyKindBox.ItemsSource = new[]
         {
-            new Choice<MonthlyScheduleKind>(MonthlyScheduleKind.SpecificDay, "На избран ден от месеца"),
-            new Choice<MonthlyScheduleKind>(MonthlyScheduleKind.RelativeWeekday, "Например всеки втори понеделник")
+            new Choice<MonthlyScheduleKind>(MonthlyScheduleKind.DayOfMonth, "На избран ден от месеца"),
+            new Choice<MonthlyScheduleKind>(MonthlyScheduleKind.WeekdayOfMonth, "Например всеки втори понеделник")
         };
         MonthlyKindBox.SelectedIndex = 0;
 
@@ -1245,10 +1246,10 @@ public partial class SetupWindow : Window
     private void ApplyScheduleToControls(BackupScheduleSettings schedule)
     {
         _scheduleControlsReady = false;
-        DailyScheduleRadio.IsChecked = schedule.Mode == BackupScheduleMode.DailySingle;
+        DailyScheduleRadio.IsChecked = schedule.Mode == BackupScheduleMode.Daily;
         WeeklyScheduleRadio.IsChecked = schedule.Mode == BackupScheduleMode.Weekly;
         MonthlyScheduleRadio.IsChecked = schedule.Mode == BackupScheduleMode.Monthly;
-        StartupScheduleRadio.IsChecked = schedule.Mode == BackupScheduleMode.Startup;
+        StartupScheduleRadio.IsChecked = schedule.Mode == BackupScheduleMode.OnStartup;
         ManualScheduleRadio.IsChecked = schedule.Mode == BackupScheduleMode.Manual;
         SelectChoice(DailyFrequencyBox, schedule.DailyKind);
         DailyTimeBox.Text = schedule.Times.FirstOrDefault() ?? "01:00";
@@ -1282,7 +1283,7 @@ public partial class SetupWindow : Window
             Times = dailyKind switch
             {
                 DailyScheduleKind.Once => [ReadTime(DailyTimeBox, "Час")],
-                DailyScheduleKind.Multiple => _selectedScheduleTimes
+                DailyScheduleKind.MultipleTimes => _selectedScheduleTimes
                     .Distinct(StringComparer.Ordinal)
                     .Order(StringComparer.Ordinal)
                     .ToArray(),
@@ -1298,7 +1299,7 @@ public partial class SetupWindow : Window
             WeekOfMonth = ReadChoice<int>(WeekOfMonthBox, "седмица от месеца"),
             MonthWeekDay = ReadChoice<DayOfWeek>(MonthWeekDayBox, "ден от седмицата"),
             StartupDelayMinutes = ReadChoice<int>(StartupDelayBox, "закъснение при стартиране"),
-            RunMissedAtStartup = mode is not (BackupScheduleMode.Startup or BackupScheduleMode.Manual) &&
+            RunMissedAtStartup = mode is not (BackupScheduleMode.OnStartup or BackupScheduleMode.Manual) &&
                                  RunMissedCheckBox.IsChecked == true,
             MissedStartupDelayMinutes = ReadChoice<int>(MissedDelayBox, "закъснение за пропуснат архив"),
             TimeZoneId = "Europe/Sofia"
@@ -1357,27 +1358,27 @@ public partial class SetupWindow : Window
     private void UpdateScheduleVisibility()
     {
         var mode = GetScheduleMode();
-        DailySchedulePanel.Visibility = mode == BackupScheduleMode.DailySingle
+        DailySchedulePanel.Visibility = mode == BackupScheduleMode.Daily
             ? Visibility.Visible : Visibility.Collapsed;
         WeeklySchedulePanel.Visibility = mode == BackupScheduleMode.Weekly
             ? Visibility.Visible : Visibility.Collapsed;
         MonthlySchedulePanel.Visibility = mode == BackupScheduleMode.Monthly
             ? Visibility.Visible : Visibility.Collapsed;
-        StartupSchedulePanel.Visibility = mode == BackupScheduleMode.Startup
+        StartupSchedulePanel.Visibility = mode == BackupScheduleMode.OnStartup
             ? Visibility.Visible : Visibility.Collapsed;
         ManualSchedulePanel.Visibility = mode == BackupScheduleMode.Manual
             ? Visibility.Visible : Visibility.Collapsed;
-        MissedSchedulePanel.Visibility = mode is BackupScheduleMode.DailySingle or BackupScheduleMode.Weekly or BackupScheduleMode.Monthly
+        MissedSchedulePanel.Visibility = mode is BackupScheduleMode.Daily or BackupScheduleMode.Weekly or BackupScheduleMode.Monthly
             ? Visibility.Visible : Visibility.Collapsed;
         MissedDelayPanel.IsEnabled = RunMissedCheckBox.IsChecked == true;
         var dailyKind = (DailyFrequencyBox.SelectedItem as Choice<DailyScheduleKind>)?.Value ?? DailyScheduleKind.Once;
         DailyOncePanel.Visibility = dailyKind == DailyScheduleKind.Once ? Visibility.Visible : Visibility.Collapsed;
-        DailyMultiplePanel.Visibility = dailyKind == DailyScheduleKind.Multiple ? Visibility.Visible : Visibility.Collapsed;
+        DailyMultiplePanel.Visibility = dailyKind == DailyScheduleKind.MultipleTimes ? Visibility.Visible : Visibility.Collapsed;
         DailyIntervalPanel.Visibility = dailyKind == DailyScheduleKind.Interval ? Visibility.Visible : Visibility.Collapsed;
-        var monthlyKind = (MonthlyKindBox.SelectedItem as Choice<MonthlyScheduleKind>)?.Value ?? MonthlyScheduleKind.SpecificDay;
-        MonthlyDayPanel.Visibility = monthlyKind == MonthlyScheduleKind.SpecificDay
+        var monthlyKind = (MonthlyKindBox.SelectedItem as Choice<MonthlyScheduleKind>)?.Value ?? MonthlyScheduleKind.DayOfMonth;
+        MonthlyDayPanel.Visibility = monthlyKind == MonthlyScheduleKind.DayOfMonth
             ? Visibility.Visible : Visibility.Collapsed;
-        MonthlyWeekdayPanel.Visibility = monthlyKind == MonthlyScheduleKind.RelativeWeekday
+        MonthlyWeekdayPanel.Visibility = monthlyKind == MonthlyScheduleKind.WeekdayOfMonth
             ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -1396,8 +1397,8 @@ public partial class SetupWindow : Window
             NextScheduleText.Text = schedule.Mode switch
             {
                 BackupScheduleMode.Manual => "Следващ архив: когато натиснете „Архивирай сега“.",
-                BackupScheduleMode.Startup => "Следващ архив: при следващото стартиране на компютъра.",
-                BackupScheduleMode.DailySingle when schedule.DailyKind == DailyScheduleKind.Interval =>
+                BackupScheduleMode.OnStartup => "Следващ архив: при следващото стартиране на компютъра.",
+                BackupScheduleMode.Daily when schedule.DailyKind == DailyScheduleKind.Interval =>
                     "Следващ архив: до " + schedule.Describe().Replace("На всеки ", string.Empty, StringComparison.Ordinal)
                         .TrimEnd('.'),
                 _ when nextRun is not null =>
@@ -1435,9 +1436,9 @@ public partial class SetupWindow : Window
     {
         if (WeeklyScheduleRadio.IsChecked == true) return BackupScheduleMode.Weekly;
         if (MonthlyScheduleRadio.IsChecked == true) return BackupScheduleMode.Monthly;
-        if (StartupScheduleRadio.IsChecked == true) return BackupScheduleMode.Startup;
+        if (StartupScheduleRadio.IsChecked == true) return BackupScheduleMode.OnStartup;
         if (ManualScheduleRadio.IsChecked == true) return BackupScheduleMode.Manual;
-        return BackupScheduleMode.DailySingle;
+        return BackupScheduleMode.Daily;
     }
 
     private IReadOnlyList<DayOfWeek> ReadSelectedWeekDays() =>
@@ -1515,7 +1516,7 @@ public partial class SetupWindow : Window
     /// stores an empty list.
     /// </summary>
     private static IReadOnlyList<string> BuildLegacyScheduleTimes(BackupScheduleSettings schedule) =>
-        schedule.Mode == BackupScheduleMode.DailySingle && schedule.DailyKind is DailyScheduleKind.Once or DailyScheduleKind.Multiple
+        schedule.Mode == BackupScheduleMode.Daily && schedule.DailyKind is DailyScheduleKind.Once or DailyScheduleKind.MultipleTimes
             ? schedule.Times
             : Array.Empty<string>();
 
@@ -1720,7 +1721,7 @@ public partial class SetupWindow : Window
         Close();
     }
 
-    private static string FormatBytes(long bytes)
+    internal static string FormatBytes(long bytes)
     {
         string[] units = ["B", "KB", "MB", "GB", "TB"];
         double size = Math.Max(0, bytes);

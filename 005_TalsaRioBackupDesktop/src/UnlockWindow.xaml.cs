@@ -80,7 +80,7 @@ public partial class UnlockWindow : Window
             // even if it then fails.
             await DesktopAuditLogger.RecordAsync(
                 _settings,
-                actor: "access",
+                eventType: "access",
                 action: _forRestore ? "restore_password_attempt" : "password_check_attempt",
                 message: _forRestore
                     ? "Направен е опит за разрешаване на възстановяване."
@@ -115,7 +115,7 @@ public partial class UnlockWindow : Window
             // above goes to the rejected branch instead.
             await DesktopAuditLogger.RecordAsync(
                 _settings,
-                actor: "access",
+                eventType: "access",
                 action: _forRestore ? "restore_password_accepted" : "password_check_succeeded",
                 message: _forRestore
                     ? "Паролата за възстановяване е потвърдена."
@@ -132,12 +132,12 @@ public partial class UnlockWindow : Window
             StatusText.Text = exception.Message;
             await DesktopAuditLogger.RecordAsync(
                 _settings,
-                actor: "access",
+                eventType: "access",
                 action: _forRestore ? "restore_password_rejected" : "password_check_failed",
                 message: exception.Message,
                 level: "warning",
                 success: false,
-                detail: new Dictionary<string, string> { ["exception"] = exception.GetType().Name });
+                details: new Dictionary<string, string> { ["exception"] = exception.GetType().Name });
         }
         finally
         {
