@@ -458,7 +458,7 @@ public sealed class SqliteBackupJobStore : IBackupJobStore
         };
     }
 
-    private static string? GetNullableString(SqliteDataReader reader, string name)
+    internal static string? GetNullableString(SqliteDataReader reader, string name)
     {
         var ordinal = reader.GetOrdinal(name);
         return reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
@@ -504,14 +504,14 @@ public sealed class SqliteBackupJobStore : IBackupJobStore
     /// 2000-01-01T00:00:00.0000000Z. The ORDER BY clauses on created_utc and updated_utc compare
     /// this text, so any other format written to those columns would break the sort order.
     /// </summary>
-    private static string ToText(DateTimeOffset value) =>
+    internal static string ToText(DateTimeOffset value) =>
         value.UtcDateTime.ToString("O", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Values are treated as UTC even when the text has no offset, and the result always has a zero
     /// offset.
     /// </summary>
-    private static DateTimeOffset ParseDate(string value) =>
+    internal static DateTimeOffset ParseDate(string value) =>
         DateTimeOffset.Parse(
             value,
             CultureInfo.InvariantCulture,

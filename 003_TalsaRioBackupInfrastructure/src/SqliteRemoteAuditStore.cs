@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using TalsaRio.Backup.Core;
 using Microsoft.Data.Sqlite;
@@ -74,7 +73,7 @@ public sealed class SqliteRemoteAuditStore : IRemoteAuditStore
             );
             """, connection);
         command.Parameters.AddWithValue("$id", auditEvent.Id.ToString("D"));
-        command.Parameters.AddWithValue("$occurred_utc", ToText(auditEvent.OccurredUtc));
+        command.Parameters.AddWithValue("$occurred_utc", SqliteBackupJobStore.ToText(auditEvent.OccurredUtc));
         command.Parameters.AddWithValue("$level", auditEvent.Level);
         command.Parameters.AddWithValue("$event_type", auditEvent.EventType);
         command.Parameters.AddWithValue("$action", auditEvent.Action);
@@ -88,7 +87,7 @@ public sealed class SqliteRemoteAuditStore : IRemoteAuditStore
         command.Parameters.AddWithValue("$delivery_attempt", auditEvent.DeliveryAttempt);
         command.Parameters.AddWithValue(
             "$sent_utc",
-            auditEvent.SentUtc is null ? DBNull.Value : ToText(auditEvent.SentUtc.Value));
+            auditEvent.SentUtc is null ? DBNull.Value : SqliteBackupJobStore.ToText(auditEvent.SentUtc.Value));
         command.Parameters.AddWithValue("$last_delivery_error", auditEvent.LastDeliveryError ?? (object)DBNull.Value);
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
@@ -164,7 +163,7 @@ public sealed class SqliteRemoteAuditStore : IRemoteAuditStore
         {
             await using var command = new SqliteCommand(sql, connection, transaction);
             command.Parameters.AddWithValue("$id", id.ToString("D"));
-            command.Parameters.AddWithValue("$now", ToText(DateTimeOffset.UtcNow));
+            command.Parameters.AddWithValue("$now", SqliteBackupJobStore.ToText(DateTimeOffset.UtcNow));
             command.Parameters.AddWithValue("$error", error ?? (object)DBNull.Value);
             await command.ExecuteNonQueryAsync(cancellationToken);
         }
@@ -189,39 +188,24 @@ public sealed class SqliteRemoteAuditStore : IRemoteAuditStore
 
     private static RemoteAuditEvent ReadEvent(SqliteDataReader reader)
     {
-        var success = GetNullableString(reader, "success");
-        var details = GetNullableString(reader, "details_json");
-        var sent = GetNullableString(reader, "sent_utc");
+        var success = SqliteBackupJobStore.GetNullableString(reader, "success");
+        var details = SqliteBackupJobStore.GetNullableString(reader, "details_json");
+        var sent = SqliteBackupJobStore.GetNullableString(reader, "sent_utc");
         return new RemoteAuditEvent
         {
             Id = Guid.Parse(reader.GetString(reader.GetOrdinal("id"))),
-            OccurredUtc = ParseDate(reader.GetString(reader.GetOrdinal("occurred_utc"))),
+            OccurredUtc = SqliteBackupJobStore.ParseDate(reader.GetString(reader.GetOrdinal("occurred_utc"))),
             Level = reader.GetString(reader.GetOrdinal("level")),
             EventType = reader.GetString(reader.GetOrdinal("event_type")),
             Action = reader.GetString(reader.GetOrdinal("action")),
             Message = reader.GetString(reader.GetOrdinal("message")),
-            DatabaseName = GetNullableString(reader, "database_name"),
+            DatabaseName = SqliteBackupJobStore.GetNullableString(reader, "database_name"),
             Success = success is null ? null : success != "0",
             Details = details is null ? null : JsonSerializer.Deserialize<Dictionary<string, string>>(details),
             ApplicationVersion = reader.GetString(reader.GetOrdinal("application_version")),
             DeliveryAttempt = reader.GetInt32(reader.GetOrdinal("delivery_attempt")),
-            SentUtc = sent is null ? null : ParseDate(sent),
-            LastDeliveryError = GetNullableString(reader, "last_delivery_error")
+            SentUtc = sent is null ? null : SqliteBackupJobStore.ParseDate(sent),
+            LastDeliveryError = SqliteBackupJobStore.GetNullableString(reader, "last_delivery_error")
         };
     }
-
-    private static string? GetNullableString(SqliteDataReader reader, string name)
-    {
-        var ordinal = reader.GetOrdinal(name);
-        return reader.IsDBNull(ordinal) ? null : reader.GetString(ordinal);
-    }
-
-    private static string ToText(DateTimeOffset value) =>
-        value.UtcDateTime.ToString("O", CultureInfo.InvariantCulture);
-
-    private static DateTimeOffset ParseDate(string value) =>
-        DateTimeOffset.Parse(
-            value,
-            CultureInfo.InvariantCulture,
-            DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
 }
