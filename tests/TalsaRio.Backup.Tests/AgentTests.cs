@@ -145,7 +145,30 @@ public class AgentTests
 
         var noRetries = settings with { Backup = settings.Backup with { RetryEnabled = false } };
         Assert.Equal(BackupJobStatus.Exhausted, (await agent.Processor.ProcessAsync(await agent.EnqueueAsync(), noRetries)).Status);
-        Assert.Single(await agent.Jobs.GetRunsAwaitingSummaryAsync(10), id => id == failed.RunId);
+        var noAttemptsLeft = settings with { Backup = settings.Backup with { MaxRetryAttempts = 0 } };
+        Assert.Equal(BackupJobStatus.Exhausted, (await agent.Processor.ProcessAsync(await agent.EnqueueAsync(), noAttemptsLeft)).Status);
+
+        // With retries turned off, the service ends a waiting Failed job instead of running it.
+        var waiting = await agent.EnqueueAsync();
+        await agent.Jobs.UpdateAsync(waiting with { Status = BackupJobStatus.Failed });
+        await agent.SettingsStore.SaveAsync(noRetries);
+        await agent.Worker.RunCycleAsync(CancellationToken.None);
+        Assert.Equal((BackupJobStatus.Exhausted, 0), ((await agent.Jobs.GetAsync(waiting.Id))!.Status, (await agent.Jobs.GetAsync(waiting.Id))!.Attempt));
+    }
+
+    [Fact]
+    public async Task Processor_ASecondaryCopyFailureOnlyNotesTheError()
+    {
+        using var agent = new AgentHarness();
+        var settings = agent.Settings();
+        await File.WriteAllTextAsync(agent.Secondary, "a file where the folder should be");
+
+        var job = await agent.Processor.ProcessAsync(await agent.EnqueueAsync(), settings);
+
+        Assert.Equal(BackupJobStatus.Completed, job.Status);
+        Assert.True(File.Exists(job.PrimaryArchivePath));
+        Assert.Null(job.SecondaryArchivePath);
+        Assert.NotNull(job.SecondaryArchiveError);
     }
 
     [Fact]
