@@ -13,6 +13,14 @@ public sealed class SqliteBackupJobStore : IBackupJobStore
 
     public SqliteBackupJobStore(string databasePath)
     {
+        _connectionString = CreateConnectionString(databasePath);
+    }
+
+    /// <summary>
+    /// Shared with SqliteRemoteAuditStore, whose table lives in the same state.db.
+    /// </summary>
+    internal static string CreateConnectionString(string databasePath)
+    {
         // An empty or whitespace path is rejected here rather than letting SQLite open a temporary
         // database.
         if (string.IsNullOrWhiteSpace(databasePath))
@@ -25,7 +33,7 @@ public sealed class SqliteBackupJobStore : IBackupJobStore
         var fullPath = Path.GetFullPath(databasePath);
         Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
 
-        _connectionString = new SqliteConnectionStringBuilder
+        return new SqliteConnectionStringBuilder
         {
             DataSource = fullPath,
             Mode = SqliteOpenMode.ReadWriteCreate,
@@ -377,9 +385,12 @@ public sealed class SqliteBackupJobStore : IBackupJobStore
     /// If the open fails, the connection is disposed before the exception is rethrown, so no
     /// half-open connection stays in the pool.
     /// </summary>
-    private async Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken)
+    private Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken) =>
+        OpenConnectionAsync(_connectionString, cancellationToken);
+
+    internal static async Task<SqliteConnection> OpenConnectionAsync(string connectionString, CancellationToken cancellationToken)
     {
-        var connection = new SqliteConnection(_connectionString);
+        var connection = new SqliteConnection(connectionString);
         try
         {
             await connection.OpenAsync(cancellationToken);

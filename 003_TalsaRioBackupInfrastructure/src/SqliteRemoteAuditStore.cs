@@ -13,21 +13,7 @@ public sealed class SqliteRemoteAuditStore : IRemoteAuditStore
 
     public SqliteRemoteAuditStore(string databasePath)
     {
-        if (string.IsNullOrWhiteSpace(databasePath))
-        {
-            throw new ArgumentException("Липсва път до operational SQLite базата.", nameof(databasePath));
-        }
-
-        var fullPath = Path.GetFullPath(databasePath);
-        Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
-
-        _connectionString = new SqliteConnectionStringBuilder
-        {
-            DataSource = fullPath,
-            Mode = SqliteOpenMode.ReadWriteCreate,
-            Cache = SqliteCacheMode.Shared,
-            Pooling = true
-        }.ToString();
+        _connectionString = SqliteBackupJobStore.CreateConnectionString(databasePath);
     }
 
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
@@ -171,20 +157,8 @@ public sealed class SqliteRemoteAuditStore : IRemoteAuditStore
         await transaction.CommitAsync(cancellationToken);
     }
 
-    private async Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken)
-    {
-        var connection = new SqliteConnection(_connectionString);
-        try
-        {
-            await connection.OpenAsync(cancellationToken);
-            return connection;
-        }
-        catch
-        {
-            await connection.DisposeAsync();
-            throw;
-        }
-    }
+    private Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken) =>
+        SqliteBackupJobStore.OpenConnectionAsync(_connectionString, cancellationToken);
 
     private static RemoteAuditEvent ReadEvent(SqliteDataReader reader)
     {
