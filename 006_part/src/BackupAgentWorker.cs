@@ -101,9 +101,12 @@ public sealed class BackupAgentWorker : BackgroundService
             return;
         }
 
-        if (settings.Remote is not null)
+        // One client serves the heartbeat, the reset confirmation and the audit delivery.
+        using var server = settings.Remote is null
+            ? null
+            : new TelbebexServerClient(settings.Remote.ServerBaseUrl, _protector.Unprotect(settings.Remote.ProtectedDeviceToken));
+        if (server is not null)
         {
-            using var server = CreateServerClient(settings.Remote);
             var heartbeat = await server.GetHeartbeatAsync(cancellationToken);
             settings = await SaveSynchronizedSettingsAsync(settings, heartbeat, cancellationToken);
             if (heartbeat.RemoteCommand is { Action: "reset" } command)
@@ -128,9 +131,8 @@ public sealed class BackupAgentWorker : BackgroundService
         }
 
         await QueueRunSummariesAsync(settings, cancellationToken);
-        if (settings.Remote is not null)
+        if (server is not null)
         {
-            using var server = CreateServerClient(settings.Remote);
             await _auditLogger.DeliverPendingAsync(server, cancellationToken);
         }
     }
@@ -209,9 +211,6 @@ public sealed class BackupAgentWorker : BackgroundService
         File.Move(resultPath + ".tmp", resultPath, overwrite: true);
         File.Delete(requestPath);
     }
-
-    private TelbebexServerClient CreateServerClient(RemoteAgentSettings remote) =>
-        new(remote.ServerBaseUrl, _protector.Unprotect(remote.ProtectedDeviceToken));
 
     private async Task<AgentSettings> SaveSynchronizedSettingsAsync(
         AgentSettings settings,
