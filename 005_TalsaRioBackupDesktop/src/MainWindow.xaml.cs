@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Windows;
-using System.Windows.Media;
 using Microsoft.Win32;
 using TalsaRio.Backup.Cloud;
 using TalsaRio.Backup.Core;
@@ -28,11 +27,13 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        Loaded += async (_, _) => await RefreshAsync();
     }
 
     public event EventHandler<StorageAlertEventArgs>? StorageAlertRaised;
 
+    /// <summary>
+    /// The only way App shows the panel, so each showing reloads what it displays.
+    /// </summary>
     public void ShowFromTray()
     {
         Show();
@@ -351,12 +352,7 @@ public partial class MainWindow : Window
     private void SetStatus(string message, bool? success = null)
     {
         StatusText.Text = message;
-        StatusText.Foreground = success switch
-        {
-            true => new SolidColorBrush(Color.FromRgb(22, 134, 92)),
-            false => new SolidColorBrush(Color.FromRgb(181, 60, 45)),
-            _ => new SolidColorBrush(Color.FromRgb(92, 105, 121))
-        };
+        StatusText.Foreground = SetupWindow.StatusBrush(success);
     }
 
     private sealed record ArchiveRow(string Database, string Created, string Size, string FileName);

@@ -1796,13 +1796,15 @@ public partial class SetupWindow : Window
     private void SetStatus(string message, bool? success = null)
     {
         StatusText.Text = message;
-        StatusText.Foreground = success switch
-        {
-            true => new SolidColorBrush(Color.FromRgb(22, 134, 92)),
-            false => new SolidColorBrush(Color.FromRgb(181, 60, 45)),
-            _ => new SolidColorBrush(Color.FromRgb(92, 105, 121))
-        };
+        StatusText.Foreground = StatusBrush(success);
     }
+
+    internal static Brush StatusBrush(bool? success) => success switch
+    {
+        true => new SolidColorBrush(Color.FromRgb(22, 134, 92)),
+        false => new SolidColorBrush(Color.FromRgb(181, 60, 45)),
+        _ => new SolidColorBrush(Color.FromRgb(92, 105, 121))
+    };
 
     /// <summary>
     /// UNC paths are skipped here, so a network folder is first created and checked by the service
