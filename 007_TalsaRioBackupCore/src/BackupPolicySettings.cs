@@ -275,7 +275,7 @@ public sealed record BackupPolicySettings
         {
             Mode = BackupScheduleMode.Daily,
             DailyKind = DailyScheduleKind.Interval,
-            IntervalMinutes = Math.Clamp(IntervalMinutes, 30, 720),
+            IntervalMinutes = IntervalMinutes,
             TimeZoneId = TimeZoneId,
             RunMissedAtStartup = true,
             MissedStartupDelayMinutes = 0

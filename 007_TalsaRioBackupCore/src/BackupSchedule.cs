@@ -229,10 +229,10 @@ private void ValidateDaily()
 {
 if (DailyKind == DailyScheduleKind.Interval)
 {
-if (IntervalMinutes is < 30 or > 720)
+if (IntervalMinutes is < 15 or > 7 * 24 * 60)
 {
 throw new InvalidDataException(
-"Дневният интервал трябва да е между 30 минути и 12 часа.");
+"Дневният интервал трябва да е между 15 минути и 7 дни.");
 }
 
 return;
@@ -241,7 +241,7 @@ return;
 // Once needs exactly one time, because Describe reads Times[0]; MultipleTimes needs 2 to 12
 // distinct times.
 var required = DailyKind == DailyScheduleKind.Once ? 1 : 2;
-if (Times.Count < required || Times.Count > 12)
+if (Times.Count < required || Times.Count > (required == 1 ? 1 : 12))
 {
 throw new InvalidDataException(
 DailyKind == DailyScheduleKind.Once

@@ -125,7 +125,8 @@ public class ScheduleTests
         Assert.Throws<InvalidDataException>(() => new BackupScheduleSettings
         { DailyKind = DailyScheduleKind.MultipleTimes, Times = ["01:00"] }.Validate());
         Assert.Throws<InvalidDataException>(() => new BackupScheduleSettings
-        { DailyKind = DailyScheduleKind.Interval, IntervalMinutes = 20 }.Validate());
+        { DailyKind = DailyScheduleKind.Interval, IntervalMinutes = 10 }.Validate());
+        Assert.Throws<InvalidDataException>(() => new BackupScheduleSettings { Times = ["01:00", "13:00"] }.Validate());
         Assert.Throws<InvalidDataException>(() => new BackupScheduleSettings { Times = ["25:00"] }.Validate());
         Assert.Throws<InvalidDataException>(() => new BackupScheduleSettings
         { Mode = BackupScheduleMode.Weekly, WeekDays = [] }.Validate());

@@ -9,7 +9,7 @@ public class SettingsTests
     private static BackupPolicySettings Policy() => new() { StagingDirectory = Staging };
 
     [Fact]
-    public void GetEffectiveSchedule_PrefersSchedule_ThenScheduleTimes_ThenTheClampedInterval()
+    public void GetEffectiveSchedule_PrefersSchedule_ThenScheduleTimes_ThenTheIntervalAsSet()
     {
         var explicitSchedule = Policy() with
         {
@@ -25,7 +25,10 @@ public class SettingsTests
 
         var interval = Policy().GetEffectiveSchedule();
         Assert.Equal(DailyScheduleKind.Interval, interval.DailyKind);
-        Assert.Equal(720, interval.IntervalMinutes);
+        Assert.Equal(1440, interval.IntervalMinutes);
+        var last = new DateTimeOffset(2025, 3, 3, 1, 0, 0, TimeSpan.Zero);
+        Assert.False(Policy().IsDue(last, last.AddHours(13)));
+        Assert.True((Policy() with { IntervalMinutes = 15 }).IsDue(last, last.AddMinutes(20)));
     }
 
     [Fact]
