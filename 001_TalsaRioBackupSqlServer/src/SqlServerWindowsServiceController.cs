@@ -17,7 +17,8 @@ public sealed class SqlServerWindowsServiceController : ISqlServiceController
     }
 
     /// <summary>
-    /// Returns at once if already running; a service in a pending state is still sent Start.
+    /// Returns at once if already running; a service that is already starting is only waited for,
+    /// and one in another pending state is still sent Start.
     /// </summary>
     public async Task StartAsync(SqlInstanceInfo instance, TimeSpan timeout, CancellationToken cancellationToken = default)
     {
@@ -27,7 +28,7 @@ public sealed class SqlServerWindowsServiceController : ISqlServiceController
         using var service = new ServiceController(instance.ServiceName);
         service.Refresh();
         if (service.Status == ServiceControllerStatus.Running) return;
-        service.Start();
+        if (service.Status != ServiceControllerStatus.StartPending) service.Start();
         await WaitForStatusAsync(service, ServiceControllerStatus.Running, timeout, cancellationToken);
     }
 
