@@ -527,14 +527,20 @@ public partial class SetupWindow : Window
             if (_existingSettings?.Remote is null)
             {
                 // A new setup has no device token yet. A throwaway device login is made just to
-                // send the test email and is then logged out.
+                // send the test email and is then logged out, also when sending fails.
                 var deviceId = $"email-test-{Guid.NewGuid():N}";
                 var activation = await serverClient.LoginAsync(new TelbebexActivationRequest(
                     AccountEmailBox.Text.Trim(), AccountPasswordBox.Password, "agent", deviceId, Environment.MachineName,
                     typeof(SetupWindow).Assembly.GetName().Version?.ToString(3) ?? "0.0.0"));
                 using var temporaryClient = new TelbebexServerClient(serverBaseUrl, activation.DeviceToken);
-                response = await temporaryClient.SendTestEmailAsync(recipients);
-                await temporaryClient.LogoutAsync();
+                try
+                {
+                    response = await temporaryClient.SendTestEmailAsync(recipients);
+                }
+                finally
+                {
+                    await temporaryClient.LogoutAsync();
+                }
             }
             else
             {
@@ -1600,15 +1606,14 @@ public partial class SetupWindow : Window
 
     /// <summary>
     /// Surrounding quotes are removed, and the path must be fully qualified. Trailing separators
-    /// are cut so that equal folders compare equal. A drive root such as "C:\" becomes "C:".
+    /// are cut so that equal folders compare equal; a drive root such as "C:\" keeps its separator.
     /// </summary>
     private static string NormalizeArchiveDirectory(string value, string name)
     {
         var trimmed = value.Trim().Trim('"');
         if (string.IsNullOrWhiteSpace(trimmed) || !Path.IsPathFullyQualified(trimmed))
             throw new InvalidOperationException(name + " за архиви трябва да е пълен път.");
-        return Path.GetFullPath(trimmed).TrimEnd(
-            Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        return Path.TrimEndingDirectorySeparator(Path.GetFullPath(trimmed));
     }
 
     private static string? ChooseDirectory(string title, string currentDirectory)
