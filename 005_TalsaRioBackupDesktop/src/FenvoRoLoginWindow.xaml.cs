@@ -54,7 +54,7 @@ public partial class FenvoRoLoginWindow : Window
 
     private async void PasswordBox_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && LoginButton.IsEnabled)
         {
             await LoginAsync();
         }
@@ -75,8 +75,9 @@ public partial class FenvoRoLoginWindow : Window
             return;
         }
 
-        // Enter and the button both start LoginAsync. Disabling the button blocks a second click
-        // while one attempt is running, and finally re-enables it.
+        // Enter and the button both start LoginAsync. Disabling the button blocks a second click,
+        // and Enter (checked in PasswordBox_KeyDown), while one attempt is running; finally
+        // re-enables it.
         LoginButton.IsEnabled = false;
         StatusText.Foreground = System.Windows.Media.Brushes.SlateGray;
         StatusText.Text = "Проверка на FenvoRo акаунта…";

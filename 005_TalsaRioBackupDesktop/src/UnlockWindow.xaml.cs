@@ -52,7 +52,7 @@ public partial class UnlockWindow : Window
 
     private async void PasswordBox_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Enter)
+        if (e.Key != Key.Enter || !UnlockButton.IsEnabled)
             return;
 
         await TryUnlockAsync();
@@ -67,8 +67,8 @@ public partial class UnlockWindow : Window
             return;
         }
 
-        // Disabling the button stops a second click from starting a parallel attempt while the
-        // awaits run.
+        // Disabling the button stops a second click, and Enter (checked in PasswordBox_KeyDown), from
+        // starting a parallel attempt while the awaits run.
         UnlockButton.IsEnabled = false;
         StatusText.Text = _isEnrollment
             ? "Записване на локалната парола…"
