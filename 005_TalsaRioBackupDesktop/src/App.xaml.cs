@@ -145,7 +145,7 @@ public partial class App : Application
                 var response = await server.GetHeartbeatAsync(timeout.Token);
                 // A response that is not Ok, or an inactive account, throws instead of returning
                 // false. OnStartup then stops the agent rather than offering the login dialog.
-                if (!response.Ok || !response.Activation.Status)
+                if (!response.Ok || !response.Account.Status)
                 {
                     throw new UnauthorizedAccessException("FenvoRo акаунтът е временно спрян от TalsaRio.");
                 }
@@ -153,7 +153,7 @@ public partial class App : Application
                 await SaveSynchronizedSettingsAsync(
                     settings,
                     settingsPath,
-                    response.Activation,
+                    response.Account,
                     response.Policy,
                     settings.Remote.ProtectedDeviceToken);
                 return true;
@@ -189,7 +189,7 @@ public partial class App : Application
                 settings.Remote.DeviceId,
                 Environment.MachineName,
                 typeof(App).Assembly.GetName().Version?.ToString(3) ?? "0.0.0"), timeout.Token);
-            if (!response.Ok || !response.Activation.Status)
+            if (!response.Ok || !response.Account.Status)
             {
                 throw new UnauthorizedAccessException("FenvoRo акаунтът е временно спрян от TalsaRio.");
             }
@@ -197,7 +197,7 @@ public partial class App : Application
             await SaveSynchronizedSettingsAsync(
                 settings,
                 settingsPath,
-                response.Activation,
+                response.Account,
                 response.Policy,
                 protector.Protect(response.DeviceToken));
             return true;

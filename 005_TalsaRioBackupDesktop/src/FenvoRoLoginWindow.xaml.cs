@@ -101,7 +101,7 @@ public partial class FenvoRoLoginWindow : Window
                 ApplicationVersion: typeof(FenvoRoLoginWindow).Assembly
                     .GetName().Version?.ToString(3) ?? "0.0.0"));
             if (!response.Ok
-                || !response.Activation.Status)
+                || !response.Account.Status)
             {
                 throw new UnauthorizedAccessException("FenvoRo акаунтът не е активен.");
             }
@@ -117,8 +117,8 @@ public partial class FenvoRoLoginWindow : Window
                 Remote = new RemoteAgentSettings
                 {
                     ServerBaseUrl = serverBaseUrl,
-                    AccountId = response.Activation.Id,
-                    AccountEmail = response.Activation.Email,
+                    AccountId = response.Account.Id,
+                    AccountEmail = response.Account.Email,
                     DeviceId = deviceId,
                     ProtectedDeviceToken = protector.Protect(response.DeviceToken),
                     ProtectedAccountPassword = protector.Protect(PasswordBox.Password),
@@ -156,7 +156,7 @@ public partial class FenvoRoLoginWindow : Window
                 updated,
                 "account",
                 "fenvoro_login_succeeded",
-                $"Вход в FenvoRo с {response.Activation.Email}.",
+                $"Вход в FenvoRo с {response.Account.Email}.",
                 success: true);
             // Setting DialogResult to true closes the dialog and makes ShowDialog return true to
             // App.

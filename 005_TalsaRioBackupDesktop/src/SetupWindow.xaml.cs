@@ -1057,7 +1057,7 @@ public partial class SetupWindow : Window
                     deviceId,
                     Environment.MachineName,
                     typeof(SetupWindow).Assembly.GetName().Version?.ToString(3) ?? "0.0.0"));
-                if (!activation.Ok || !activation.Activation.Status)
+                if (!activation.Ok || !activation.Account.Status)
                     throw new InvalidOperationException("FenvoRo акаунтът не е активен.");
                 settings = new AgentSettings
                 {
@@ -1066,8 +1066,8 @@ public partial class SetupWindow : Window
                     Remote = new RemoteAgentSettings
                     {
                         ServerBaseUrl = serverBaseUrl,
-                        AccountId = activation.Activation.Id,
-                        AccountEmail = activation.Activation.Email,
+                        AccountId = activation.Account.Id,
+                        AccountEmail = activation.Account.Email,
                         DeviceId = deviceId,
                         ProtectedDeviceToken = protector.Protect(activation.DeviceToken),
                         ProtectedAccountPassword = protector.Protect(AccountPasswordBox.Password),
@@ -1113,7 +1113,7 @@ public partial class SetupWindow : Window
                     }
                 };
                 auditAction = "client_activated";
-                auditMessage = $"Windows приложението е свързано с FenvoRo акаунта {activation.Activation.Email}.";
+                auditMessage = $"Windows приложението е свързано с FenvoRo акаунта {activation.Account.Email}.";
                 auditDetails = new()
                 {
                     ["device_id"] = deviceId,

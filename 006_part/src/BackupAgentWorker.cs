@@ -223,10 +223,10 @@ public sealed class BackupAgentWorker : BackgroundService
             FormatVersion = 10,
             Remote = settings.Remote! with
             {
-                AccountId = heartbeat.Activation.Id,
-                AccountEmail = heartbeat.Activation.Email,
+                AccountId = heartbeat.Account.Id,
+                AccountEmail = heartbeat.Account.Email,
                 PolicyVersion = heartbeat.Policy.Version,
-                IsActive = heartbeat.Activation.Status,
+                IsActive = heartbeat.Account.Status,
                 CloudStorageUsedBytes = heartbeat.Policy.UsedBytes,
                 LastPolicySyncUtc = now,
                 HeartbeatValidUntilUtc = now.AddSeconds(

@@ -76,7 +76,7 @@ public sealed class AgentHarness : IDisposable
         return new RemoteAgentSettings
         {
             ServerBaseUrl = server.BaseUrl,
-            AccountId = activation.Activation.Id,
+            AccountId = activation.Account.Id,
             AccountEmail = "owner@example.com",
             DeviceId = "device-1",
             ProtectedDeviceToken = Protector.Protect(activation.DeviceToken)

@@ -48,8 +48,8 @@ public class CloudTests
         using var anonymous = new TelbebexServerClient(server.BaseUrl);
 
         var activation = await anonymous.LoginAsync(Login());
-        Assert.True(activation.Ok && activation.Activation.Status);
-        Assert.Equal("owner@example.com", activation.Activation.Email);
+        Assert.True(activation.Ok && activation.Account.Status);
+        Assert.Equal("owner@example.com", activation.Account.Email);
 
         using var device = new TelbebexServerClient(server.BaseUrl, activation.DeviceToken);
         var heartbeat = await device.GetHeartbeatAsync();
@@ -88,7 +88,7 @@ public class CloudTests
         server.AddAccount("owner@example.com", "password-1", active: false);
         Assert.Equal(HttpStatusCode.Unauthorized,
             (await Assert.ThrowsAsync<HttpRequestException>(() => client.LoginAsync(Login("password-2")))).StatusCode);
-        Assert.False((await client.LoginAsync(Login())).Activation.Status);
+        Assert.False((await client.LoginAsync(Login())).Account.Status);
         Assert.Throws<ArgumentException>(() => new TelbebexServerClient("http://fenvoro.example/api/"));
     }
 }

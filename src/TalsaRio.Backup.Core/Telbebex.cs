@@ -30,7 +30,7 @@ public sealed record TelbebexPolicy([property: JsonPropertyName("version")] int 
 
 public sealed record TelbebexActivationResponse([property: JsonPropertyName("ok")] bool Ok,
     [property: JsonPropertyName("device_token")] string DeviceToken,
-    [property: JsonPropertyName("account")] TelbebexActivationInfo Activation,
+    [property: JsonPropertyName("account")] TelbebexActivationInfo Account,
     [property: JsonPropertyName("policy")] TelbebexPolicy Policy);
 
 /// <summary>
@@ -38,7 +38,7 @@ public sealed record TelbebexActivationResponse([property: JsonPropertyName("ok"
 /// command was requested.
 /// </summary>
 public sealed record TelbebexPolicyResponse([property: JsonPropertyName("ok")] bool Ok,
-    [property: JsonPropertyName("account")] TelbebexActivationInfo Activation,
+    [property: JsonPropertyName("account")] TelbebexActivationInfo Account,
     [property: JsonPropertyName("policy")] TelbebexPolicy Policy,
     [property: JsonPropertyName("remote_command")] TelbebexRemoteCommand? RemoteCommand = null);
 

@@ -106,7 +106,7 @@ public sealed record LocalAdministratorSettings
     /// <summary>Gets the Base64-encoded salt.</summary>
     public required string Salt { get; init; }
 
-    /// <summary>Gets the Base64-encoded PBKDF2 SHA-512 verifier.</summary>
+    /// <summary>Gets the Base64-encoded PBKDF2 SHA-256 verifier.</summary>
     public required string PasswordHash { get; init; }
 
     /// <summary>Gets the number of PBKDF2 iterations.</summary>
