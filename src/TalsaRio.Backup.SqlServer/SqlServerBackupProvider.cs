@@ -181,7 +181,7 @@ public sealed class SqlServerBackupProvider : ISqlBackupProvider
                 }
                 catch (SqlException)
                 {
-                    // Някои TelbeBex бази може да не съдържат Name колоната.
+                    // Някои Telbebex бази може да не съдържат Name колоната.
                     // Списъкът от бази остава usable, без да маскира реалните
                     // SQL/permission грешки при самия discovery.
                 }
@@ -540,7 +540,7 @@ public sealed class SqlServerBackupProvider : ISqlBackupProvider
             InitialCatalog = "master",
             ApplicationName = "TalsaRio Backup",
             ConnectTimeout = options.ConnectTimeoutSeconds,
-            Encrypt = (Microsoft.Data.SqlClient.SqlConnectionEncryptOption)options.Encrypt,
+            Encrypt = options.Encrypt,
             TrustServerCertificate = options.TrustServerCertificate,
             Pooling = false
         };
@@ -613,7 +613,7 @@ public sealed class SqlServerBackupProvider : ISqlBackupProvider
         // table exists.
         string systemGrantSql = SqlText.QuoteLiteral(
             $"GRANT SELECT ON OBJECT::dbo.[System] TO {principalName};");
-        string firmGrantSql = SqlText.QuoteLiteral(
+        string myCompanyGrantSql = SqlText.QuoteLiteral(
             $"GRANT SELECT ON OBJECT::dbo.[MyCompany] TO {principalName};");
         string statement = $"""
             IF DB_ID({SqlText.QuoteLiteral(databaseName)}) IS NULL
@@ -627,7 +627,7 @@ public sealed class SqlServerBackupProvider : ISqlBackupProvider
             IF OBJECT_ID(N'dbo.System', N'U') IS NOT NULL
                 EXEC({systemGrantSql});
             IF OBJECT_ID(N'dbo.MyCompany', N'U') IS NOT NULL
-                EXEC({firmGrantSql});
+                EXEC({myCompanyGrantSql});
             """;
         await ExecuteNonQueryAsync(connection, statement, cancellationToken);
     }

@@ -73,9 +73,9 @@ public static class SqlServerHostProvisioner
         var value = serverName.Trim();
         // Everything up to the first colon is dropped, so a prefix like "tcp:" never reaches the
         // instance parsing.
-        var portSeparator = value.IndexOf(':');
-        if (portSeparator >= 0)
-            value = value[(portSeparator + 1)..];
+        var protocolSeparator = value.IndexOf(':');
+        if (protocolSeparator >= 0)
+            value = value[(protocolSeparator + 1)..];
 
         var instanceSeparator = value.LastIndexOf('\\');
         if (instanceSeparator < 0 || instanceSeparator == value.Length - 1)
