@@ -13,7 +13,7 @@ public sealed class S3CloudStorage : ICloudStorage, IDisposable
 {
     private const string Sha256MetadataKey = "x-amz-meta-sha256";
     private readonly S3CloudStorageOptions options;
-    private readonly string prefix;
+    private readonly string customerPrefix;
     private readonly AmazonS3Client client;
 
     public S3CloudStorage(S3CloudStorageOptions options)
@@ -21,7 +21,7 @@ public sealed class S3CloudStorage : ICloudStorage, IDisposable
         ArgumentNullException.ThrowIfNull(options);
         options.Validate();
         this.options = options;
-        prefix = options.Prefix.Replace('\\', '/').Trim('/');
+        customerPrefix = options.Prefix.Replace('\\', '/').Trim('/');
         client = new AmazonS3Client(
             new BasicAWSCredentials(options.AccessKey, options.SecretKey),
             new AmazonS3Config
@@ -83,7 +83,7 @@ public sealed class S3CloudStorage : ICloudStorage, IDisposable
             foreach (var item in response.S3Objects ?? [])
             {
                 objects.Add(new CloudObjectInfo(
-                    this.prefix.Length == 0 ? item.Key : item.Key[(this.prefix.Length + 1)..],
+                    customerPrefix.Length == 0 ? item.Key : item.Key[(customerPrefix.Length + 1)..],
                     item.Size ?? 0,
                     new DateTimeOffset((item.LastModified ?? DateTime.UnixEpoch).ToUniversalTime()),
                     null));
@@ -123,6 +123,6 @@ public sealed class S3CloudStorage : ICloudStorage, IDisposable
     private string FullKey(string key)
     {
         var relative = key.Replace('\\', '/').TrimStart('/');
-        return prefix.Length == 0 ? relative : prefix + "/" + relative;
+        return customerPrefix.Length == 0 ? relative : customerPrefix + "/" + relative;
     }
 }
