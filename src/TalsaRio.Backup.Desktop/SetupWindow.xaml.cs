@@ -1130,7 +1130,7 @@ public partial class SetupWindow : Window
             // identity. With a SQL login, they are attributed to that user name, which is non-null
             // in that mode.
             auditDetails["sql_permissions"] = connection.AuthenticationMode == SqlAuthenticationMode.Windows
-                ? "NT SERVICE\\TalsaRioBackupAgent"
+                ? SqlServerHostProvisioner.BackupAgentWindowsPrincipal
                 : connection.UserName!;
             await DesktopAuditLogger.RecordAsync(
                 settings,
